@@ -1,0 +1,26 @@
+using System.Windows;
+using System.Windows.Controls;
+using LiveCharts;
+using LiveCharts.Configurations;
+
+using BelsaNor.MainPage.Logger.Models;
+using BelsaNor.MainPage.Logger.Repositories;
+using BelsaNor.MainPage.Logger.ViewModels;
+
+namespace BelsaNor.MainPage.Logger.View
+{
+    public partial class DynoLeft : UserControl
+    {
+        public DynoLeft()
+        {
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// The click handler does nothing; behaviour comes from bindings.
+        /// </summary>
+        private void Button_Click(object sender, RoutedEventArgs e)
+        {  
+        }
+    }
+}
