@@ -9,6 +9,8 @@ namespace BelsaNor.LoadPage.UserDB
     public sealed class Storage : IDisposable
     {
         private const string BUCKET_NAME = "YOUR_FIREBASE_BUCKET";
+        // BELSANOR_STORAGE_URL points the store at another host, such as the local stand-in.
+        private static readonly string _baseUrl = Environment.GetEnvironmentVariable("BELSANOR_STORAGE_URL") ?? "https://firebasestorage.googleapis.com";
         private readonly HttpClient _httpClient;
         private string _userEmail;
         private bool _isInitialized;
@@ -53,7 +55,7 @@ namespace BelsaNor.LoadPage.UserDB
             try
             {
                 // Direct bucket API call
-                string listUrl = $"https://firebasestorage.googleapis.com/v0/b/{BUCKET_NAME}/o?prefix=" +
+                string listUrl = $"{_baseUrl}/v0/b/{BUCKET_NAME}/o?prefix=" +
                                $"{Uri.EscapeDataString(GetFullPath(folderPath))}";
 
                 var response = await _httpClient.GetAsync(listUrl);
@@ -87,7 +89,7 @@ namespace BelsaNor.LoadPage.UserDB
 
                 // Create a dummy file to ensure folder exists
                 string placeholderPath = GetFullPath(folderPath) + "/.placeholder";
-                string uploadUrl = $"https://firebasestorage.googleapis.com/v0/b/{BUCKET_NAME}/o/" +
+                string uploadUrl = $"{_baseUrl}/v0/b/{BUCKET_NAME}/o/" +
                                  $"{Uri.EscapeDataString(placeholderPath)}?uploadType=media";
 
                 var response = await _httpClient.PostAsync(uploadUrl, emptyContent);
@@ -132,7 +134,7 @@ namespace BelsaNor.LoadPage.UserDB
                 var content = new ByteArrayContent(await File.ReadAllBytesAsync(sourcePath));
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
 
-                string uploadUrl = $"https://firebasestorage.googleapis.com/v0/b/{BUCKET_NAME}/o/" +
+                string uploadUrl = $"{_baseUrl}/v0/b/{BUCKET_NAME}/o/" +
                                  $"{Uri.EscapeDataString(GetFullPath(destinationPath))}?uploadType=media";
 
                 var response = await _httpClient.PostAsync(uploadUrl, content);
@@ -154,7 +156,7 @@ namespace BelsaNor.LoadPage.UserDB
 
             try
             {
-                string downloadUrl = $"https://firebasestorage.googleapis.com/v0/b/{BUCKET_NAME}/o/" +
+                string downloadUrl = $"{_baseUrl}/v0/b/{BUCKET_NAME}/o/" +
                                    $"{Uri.EscapeDataString(GetFullPath(sourcePath))}?alt=media";
 
                 var response = await _httpClient.GetAsync(downloadUrl);
@@ -233,7 +235,7 @@ namespace BelsaNor.LoadPage.UserDB
 
             try
             {
-                string listUrl = $"https://firebasestorage.googleapis.com/v0/b/{BUCKET_NAME}/o/" +
+                string listUrl = $"{_baseUrl}/v0/b/{BUCKET_NAME}/o/" +
                                $"{Uri.EscapeDataString(GetFullPath(filePath))}";
 
                 // Fetches object metadata only; a success status means the object exists.

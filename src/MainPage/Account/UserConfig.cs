@@ -1,7 +1,6 @@
 using System;
 using System.Text.Json;
 using System.Threading.Tasks;
-using BelsaNor.LoadPage.SignInPage;
 using BelsaNor.LoadPage.VolvoNative;
 using BelsaNor.UserDB;
 

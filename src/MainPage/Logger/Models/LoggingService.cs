@@ -74,7 +74,7 @@ namespace BelsaNor.MainPage.Logger.Models
                 }
                 if (string.IsNullOrEmpty(_loggingConfig.ParamsPath) || !File.Exists(_loggingConfig.ParamsPath))
                 {
-                    throw new InvalidOperationException("Invalid parameters file path.Hello");
+                    throw new InvalidOperationException("Invalid parameters file path.");
                 }
 
                 var callback = _dataService.GetCallback();

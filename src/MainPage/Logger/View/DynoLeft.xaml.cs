@@ -1,10 +1,8 @@
 using System.Windows;
 using System.Windows.Controls;
 using LiveCharts;
-using LiveCharts.Configurations;
 
 using BelsaNor.MainPage.Logger.Models;
-using BelsaNor.MainPage.Logger.Repositories;
 using BelsaNor.MainPage.Logger.ViewModels;
 
 namespace BelsaNor.MainPage.Logger.View

@@ -2,7 +2,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using LiveCharts;
-using LiveCharts.Configurations;
 
 using BelsaNor.MainPage.Logger.Commands;
 using BelsaNor.MainPage.Logger.Models;

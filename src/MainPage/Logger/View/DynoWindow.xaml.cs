@@ -17,6 +17,7 @@ namespace BelsaNor.MainPage.Logger.View
         {
             InitializeComponent();
             DataContext = viewModel;
+            Closing += (sender, e) => viewModel.Cleanup();
         }
     }
 }

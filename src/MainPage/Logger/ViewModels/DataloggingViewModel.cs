@@ -1,3 +1,4 @@
+using BelsaNor.MainPage.Logger.Commands;
 using BelsaNor.MainPage.Logger.Models;
 using BelsaNor.MainPage.Logger.View;
 using System;
