@@ -1,5 +1,6 @@
 using BelsaNor.LoadPage.VolvoNative;
 using BelsaNor.MainPage;
+using BelsaNor.MainPage.Logger.View;
 using System.Windows;
 using System.Windows.Input;
 
@@ -31,6 +32,10 @@ namespace BelsaNor
 					Owner = this
 				};
 				popup.ShowDialog();
+
+				ConfigurePIDWindow configurePIDWindow = ConfigurePIDWindow.LaunchConfigurePID();
+				configurePIDWindow.Owner = this;
+				configurePIDWindow.Show();
 			}
 
 		}
