@@ -3,6 +3,7 @@
 // collection, line series and a plain chart control that draws each series as a line.
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Globalization;
@@ -95,12 +96,12 @@ namespace LiveCharts.Wpf
             if (Series == null)
                 return;
 
-            var all = Series.Where(s => s.Values != null).SelectMany(s => s.Values.Cast<object>().Select(Convert.ToDouble)).ToList();
-            if (all.Count == 0)
+            var lines = Series.Select(s => s.Values?.Cast<object>().Select(Convert.ToDouble).ToList() ?? new List<double>()).ToList();
+            if (lines.All(points => points.Count == 0))
                 return;
 
-            double min = all.Min();
-            double range = Math.Max(all.Max() - min, 1e-9);
+            double min = lines.SelectMany(points => points).Min();
+            double range = Math.Max(lines.SelectMany(points => points).Max() - min, 1e-9);
             double width = ActualWidth;
             double height = ActualHeight;
             double dpi = VisualTreeHelper.GetDpi(this).PixelsPerDip;
@@ -108,8 +109,8 @@ namespace LiveCharts.Wpf
             for (int s = 0; s < Series.Count; s++)
             {
                 var series = Series[s];
-                var points = series.Values?.Cast<object>().Select(Convert.ToDouble).ToList();
-                if (points == null || points.Count == 0)
+                var points = lines[s];
+                if (points.Count == 0)
                     continue;
 
                 var pen = new Pen(_palette[s % _palette.Length], 1.5);
