@@ -3,7 +3,10 @@
  * through a J2534 adapter. No adapter or ECU exists here, so the values are simulated: each
  * parameter sweeps from 0 upwards over eight seconds, scaled by its position in the file.
  * It exports the two functions that VolvoLoggerNative declares, with the same signatures (cdecl).
+ * Each session owns its output file and sampling thread; StopLogger only marks the session as
+ * stopped, and the thread closes the file and frees the session when it sees that.
  * Built on Linux by the test project: gcc -shared -fPIC VolvoLogger.c -o libVolvoLogger.so -lpthread
+ * Built on Windows with MinGW-w64 as VolvoLogger.dll, as README's "Start (Windows)" shows.
  */
 #include <math.h>
 #include <pthread.h>
@@ -18,11 +21,16 @@ typedef void (*UIOutputFunction)(double timestamp, const double *values, int cou
 #define MAX_PARAMS 256
 #define MAX_LINE 1024
 
-static pthread_t logger_thread;
-static volatile int running = 0;
-static FILE *output_file = NULL;
-static UIOutputFunction output_callback = NULL;
-static int param_count = 0;
+typedef struct
+{
+    FILE *output_file;
+    UIOutputFunction output_callback;
+    int param_count;
+    volatile int stopped;
+} Session;
+
+/* The running session, or NULL; only StartLoggerEx and StopLogger touch it. */
+static Session *current = NULL;
 
 static double now_seconds(void)
 {
@@ -33,23 +41,25 @@ static double now_seconds(void)
 
 static void *logger_loop(void *arg)
 {
+    Session *session = arg;
     double start = now_seconds();
     double values[MAX_PARAMS];
-    (void)arg;
 
-    while (running)
+    while (!session->stopped)
     {
         double timestamp = now_seconds() - start;
-        fprintf(output_file, "%.3f", timestamp);
-        for (int i = 0; i < param_count; i++)
+        fprintf(session->output_file, "%.3f", timestamp);
+        for (int i = 0; i < session->param_count; i++)
         {
             values[i] = fmod(timestamp, 8.0) * 12.5 * (i + 1);
-            fprintf(output_file, ",%.3f", values[i]);
+            fprintf(session->output_file, ",%.3f", values[i]);
         }
-        fputc('\n', output_file);
-        output_callback(timestamp, values, param_count);
+        fputc('\n', session->output_file);
+        session->output_callback(timestamp, values, session->param_count);
         usleep(100000);
     }
+    fclose(session->output_file);
+    free(session);
     return NULL;
 }
 
@@ -60,11 +70,15 @@ void StartLoggerEx(unsigned int baudRate, const char *deviceLibrary, const char 
 {
     char line[MAX_LINE];
     char names[MAX_PARAMS][64];
+    int param_count = 0;
     FILE *params;
+    FILE *output_file;
+    Session *session;
+    pthread_t thread;
     (void)baudRate;
     (void)deviceLibrary;
 
-    if (running)
+    if (current != NULL)
         return;
 
     params = fopen(paramsPath, "r");
@@ -73,7 +87,6 @@ void StartLoggerEx(unsigned int baudRate, const char *deviceLibrary, const char 
         fprintf(stderr, "VolvoLogger: cannot open %s\n", paramsPath);
         return;
     }
-    param_count = 0;
     fgets(line, sizeof line, params);
     while (param_count < MAX_PARAMS && fgets(line, sizeof line, params) != NULL)
     {
@@ -95,18 +108,21 @@ void StartLoggerEx(unsigned int baudRate, const char *deviceLibrary, const char 
         fprintf(output_file, ",%s", names[i]);
     fputc('\n', output_file);
 
-    output_callback = callback;
-    running = 1;
-    pthread_create(&logger_thread, NULL, logger_loop, NULL);
+    session = calloc(1, sizeof *session);
+    session->output_file = output_file;
+    session->output_callback = callback;
+    session->param_count = param_count;
+    pthread_create(&thread, NULL, logger_loop, session);
+    pthread_detach(thread);
+    current = session;
 }
 
-/* Stops sampling; no callback runs after this returns. */
+/* Ends the session without waiting for its thread, which may be inside a callback. That sample
+ * is the last one delivered; the thread then closes the output file itself. */
 void StopLogger(void)
 {
-    if (!running)
+    if (current == NULL)
         return;
-    running = 0;
-    pthread_join(logger_thread, NULL);
-    fclose(output_file);
-    output_file = NULL;
+    current->stopped = 1;
+    current = NULL;
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using BelsaNor.DeviceSetup;
 using BelsaNor.LoadPage.VolvoNative;
 using BelsaNor.MainPage.Logger.Models;
@@ -59,32 +60,36 @@ namespace BelsaNor.Tests
             string logFolder = Directory.CreateTempSubdirectory().FullName;
             SelectDevice(paramsPath);
 
-            // Subscribed before the LoggingService, whose own handler needs WPF's dispatcher.
+            // Subscribed before the LoggingService, whose own handler needs WPF's dispatcher. Like
+            // Dispatcher.Invoke, the third sample waits for the thread that stops the logger.
             var dataService = new DataService();
             var samples = new List<double[]>();
-            dataService.DataReceived += (timestamp, values) => { lock (samples) samples.Add(values); };
+            var stopped = new ManualResetEventSlim();
+            dataService.DataReceived += (timestamp, values) =>
+            {
+                lock (samples) samples.Add(values);
+                if (samples.Count >= 3) stopped.Wait(TimeSpan.FromSeconds(10));
+            };
             var loggingService = new LoggingService(dataService, new FileService(), Config(paramsPath, paramsPath, logFolder));
 
             loggingService.StartLogger();
             Assert.True(loggingService.IsLogging);
             SpinWait.SpinUntil(() => { lock (samples) return samples.Count >= 3; }, TimeSpan.FromSeconds(5));
-            loggingService.StopLogger();
+            Assert.True(Task.Run(loggingService.StopLogger).Wait(TimeSpan.FromSeconds(5)));
+            stopped.Set();
 
             Assert.False(loggingService.IsLogging);
-            int count;
+            Thread.Sleep(300);
             lock (samples)
             {
-                count = samples.Count;
-                Assert.True(count >= 3);
+                Assert.Equal(3, samples.Count);
                 Assert.All(samples, values => Assert.Equal(2, values.Length));
             }
-            Thread.Sleep(300);
-            lock (samples) Assert.Equal(count, samples.Count);
 
             string logFile = Assert.Single(Directory.GetFiles(logFolder, "*_YV1RS123.csv"));
             var lines = File.ReadAllLines(logFile);
             Assert.Equal("Time,nmot,pvdr", lines[0]);
-            Assert.Equal(count + 1, lines.Length);
+            Assert.Equal(4, lines.Length);
         }
     }
 }
