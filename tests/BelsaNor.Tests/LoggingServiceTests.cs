@@ -52,7 +52,7 @@ namespace BelsaNor.Tests
         }
 
         [Fact]
-        public void StartedLoggerDeliversSamplesAndWritesTheLogUntilStopped()
+        public async Task StartedLoggerDeliversSamplesAndWritesTheLogUntilStopped()
         {
             var variables = ModelTests.Variables();
             GlobalDataManager.UserData = new UserData { RamVariables = variables };
@@ -75,7 +75,8 @@ namespace BelsaNor.Tests
             loggingService.StartLogger();
             Assert.True(loggingService.IsLogging);
             SpinWait.SpinUntil(() => { lock (samples) return samples.Count >= 3; }, TimeSpan.FromSeconds(5));
-            Assert.True(Task.Run(loggingService.StopLogger).Wait(TimeSpan.FromSeconds(5)));
+            var stop = Task.Run(loggingService.StopLogger);
+            Assert.Same(stop, await Task.WhenAny(stop, Task.Delay(TimeSpan.FromSeconds(5))));
             stopped.Set();
 
             Assert.False(loggingService.IsLogging);
