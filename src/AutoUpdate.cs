@@ -13,7 +13,8 @@ namespace BelsaNor
     /// </summary>
     public static class AutoUpdate
     {
-        private static readonly string UpdateXmlUrl = "https://updates.example/Update/update.xml";
+        // BELSANOR_UPDATE_URL points the check at another feed, such as the local stand-in.
+        private static readonly string UpdateXmlUrl = Environment.GetEnvironmentVariable("BELSANOR_UPDATE_URL") ?? "https://updates.example/Update/update.xml";
 
         public static void Initialize()
         {

@@ -5,10 +5,12 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows;
 using System.Xml.Linq;
 
 namespace AutoUpdaterDotNET
@@ -57,6 +59,11 @@ namespace AutoUpdaterDotNET
                 Version running = Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0);
                 args.IsUpdateAvailable = new Version(args.CurrentVersion) > running;
             }
+            catch (HttpRequestException ex)
+            {
+                // As the package does, a feed that cannot be fetched is reported as a WebException.
+                args.Error = new WebException(ex.Message, ex);
+            }
             catch (Exception ex)
             {
                 args.Error = ex;
@@ -66,15 +73,24 @@ namespace AutoUpdaterDotNET
 
         /// <summary>
         /// Fetches the offered download to a temp file and starts it; returns once it has started.
+        /// A failure is shown to the user and returns false.
         /// </summary>
         public static bool DownloadUpdate(UpdateInfoEventArgs args)
         {
-            string fileName = Path.GetFileName(new Uri(args.DownloadURL).LocalPath);
-            string tempFile = Path.Combine(Path.GetTempPath(), string.IsNullOrEmpty(fileName) ? "update.exe" : fileName);
-            byte[] data = Task.Run(() => _httpClient.GetByteArrayAsync(args.DownloadURL)).GetAwaiter().GetResult();
-            File.WriteAllBytes(tempFile, data);
-            Process.Start(new ProcessStartInfo(tempFile) { UseShellExecute = true });
-            return true;
+            try
+            {
+                string fileName = Path.GetFileName(new Uri(args.DownloadURL).LocalPath);
+                string tempFile = Path.Combine(Path.GetTempPath(), string.IsNullOrEmpty(fileName) ? "update.exe" : fileName);
+                byte[] data = Task.Run(() => _httpClient.GetByteArrayAsync(args.DownloadURL)).GetAwaiter().GetResult();
+                File.WriteAllBytes(tempFile, data);
+                Process.Start(new ProcessStartInfo(tempFile) { UseShellExecute = true });
+                return true;
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show(ex.Message, "Update download failed", MessageBoxButton.OK, MessageBoxImage.Error);
+                return false;
+            }
         }
     }
 }
