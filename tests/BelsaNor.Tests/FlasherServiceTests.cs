@@ -80,6 +80,21 @@ namespace BelsaNor.Tests
         }
 
         [Fact]
+        public async Task FlashECUAsyncStopsTheAnimationWhenTheDriverExitsEarly()
+        {
+            string inputFile = Path.Combine(Directory.CreateTempSubdirectory().FullName, "empty.bin");
+            await File.WriteAllBytesAsync(inputFile, new byte[0]);
+
+            await Service().FlashECUAsync(inputFile, "Adapter");
+            await Task.Delay(300);
+            int count = _progress.Count;
+            await Task.Delay(300);
+
+            Assert.Contains("> Initializing ECU Flasher on Adapter", _output);
+            Assert.Equal(count, _progress.Count);
+        }
+
+        [Fact]
         public async Task WakeCANAsyncRunsTheWakeup()
         {
             await Service().WakeCANAsync("Adapter");

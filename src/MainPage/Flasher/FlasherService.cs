@@ -120,8 +120,10 @@ namespace BelsaNor.MainPage.Flasher
                     process.BeginOutputReadLine();
 
                     // WaitForExit is blocking, so it runs on the thread pool to keep the UI thread
-                    // free. The driver's exit code is not checked here.
+                    // free. The driver's exit code is not checked here. A driver that exits before
+                    // its flash-memory line would leave the animation running, so it stops here.
                     await Task.Run(() => process.WaitForExit());
+                    StopScrollingAnimation();
                     _writeToOutput("Flash process completed.");
                 }
             }
