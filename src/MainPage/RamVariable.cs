@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 namespace BelsaNor.MainPage
@@ -20,7 +21,7 @@ namespace BelsaNor.MainPage
 
         /// <summary>
         /// Both savers write a header plus one comma-joined line per variable, in the same column
-        /// order as the header; fields are not quoted or escaped.
+        /// order as the header; fields are not quoted or escaped, and numbers always use a point.
         /// </summary>
         public static class RamVariableHelper
         {
@@ -63,8 +64,8 @@ namespace BelsaNor.MainPage
                         $"{rv.Unit}," +
                         $"{signedInt}," +
                         $"{rv.I}," +
-                        $"{rv.Factor}," +
-                        $"{rv.Offset}," +
+                        $"{rv.Factor.ToString(CultureInfo.InvariantCulture)}," +
+                        $"{rv.Offset.ToString(CultureInfo.InvariantCulture)}," +
                         $"{rv.Comment}";
 
                     lines.Add(line);
@@ -106,8 +107,8 @@ namespace BelsaNor.MainPage
                         $"{rv.Unit}," +
                         $"{sInt}," +
                         $"{rv.I}," +
-                        $"{rv.Factor}," +
-                        $"{rv.Offset}," +
+                        $"{rv.Factor.ToString(CultureInfo.InvariantCulture)}," +
+                        $"{rv.Offset.ToString(CultureInfo.InvariantCulture)}," +
                         $"{rv.Comment}";
 
                     lines.Add(line);

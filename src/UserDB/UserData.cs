@@ -1,5 +1,6 @@
 using BelsaNor.UserDB;
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
@@ -90,8 +91,8 @@ namespace BelsaNor.UserDB
                         try
                         {
                             // Signed is true only for the exact text "1", so "true" or " 1" counts
-                            // as unsigned. The numbers are parsed with the current culture, which
-                            // sets which decimal separator is accepted.
+                            // as unsigned. The numbers are parsed with a point as the decimal
+                            // separator, whatever the current culture.
                             return new MainPage.RamVariable
                             {
                                 Name = values[0],
@@ -101,8 +102,8 @@ namespace BelsaNor.UserDB
                                 Unit = values[4],
                                 Signed = values[5] == "1",
                                 I = int.Parse(values[6]),
-                                Factor = double.Parse(values[7]),
-                                Offset = double.Parse(values[8]),
+                                Factor = double.Parse(values[7], CultureInfo.InvariantCulture),
+                                Offset = double.Parse(values[8], CultureInfo.InvariantCulture),
                                 Comment = values[9]
                             };
                         }

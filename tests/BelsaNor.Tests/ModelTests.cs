@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
@@ -69,9 +70,18 @@ namespace BelsaNor.Tests
         {
             var variables = Variables();
             const string header = "Name,Address,Size,Bitmask,Unit,Signed,I,Factor,Offset,Comment";
-
-            var selected = File.ReadAllLines(RamVariableHelper.SaveSelectedPIDsToTemp(variables));
-            Assert.Equal(new[] { header, $"nmot,0x1000,2,FFFF,rpm,0,0,{0.25},0,Engine Speed", $"pvdr,0x1004,2,FFFF,mbar,1,0,{0.1},0,Actual Boost Pressure" }, selected);
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            string[] selected;
+            try
+            {
+                selected = File.ReadAllLines(RamVariableHelper.SaveSelectedPIDsToTemp(variables));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal(new[] { header, "nmot,0x1000,2,FFFF,rpm,0,0,0.25,0,Engine Speed", "pvdr,0x1004,2,FFFF,mbar,1,0,0.1,0,Actual Boost Pressure" }, selected);
 
             var all = File.ReadAllLines(RamVariableHelper.SaveAllPIDsToTemp(variables));
             Assert.Equal(4, all.Length);
