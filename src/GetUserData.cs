@@ -25,14 +25,13 @@ namespace BelsaNor
             // gives abc/config.json.
             string userEmail = Path.GetFileName(_baseFolder);
             string configFileName = $"{userEmail}/config.json";
-            // LoadConfig and UpdateConfig share this same temp path, and each deletes it after
-            // use.
-            string tempConfigPath = Path.Combine(Path.GetTempPath(), "config.json");
+            // Each call gets its own temp file, which it deletes after use.
+            string tempConfigPath = Path.Combine(Path.GetTempPath(), $"config_{Guid.NewGuid():N}.json");
             
             try
             {
-                // CheckConfigExists turns any storage error into false, so a failed check takes
-                // the default-config path.
+                // A failed check throws, so only a config that is really missing is replaced by
+                // the default one.
                 if (!await CheckConfigExists(configFileName))
                 {
                     return await CreateAndUploadDefaultConfig(userEmail, configFileName, tempConfigPath);
@@ -50,7 +49,7 @@ namespace BelsaNor
         {
             string userEmail = Path.GetFileName(_baseFolder);
             string configFileName = $"{userEmail}/config.json";
-            string tempConfigPath = Path.Combine(Path.GetTempPath(), "config.json");
+            string tempConfigPath = Path.Combine(Path.GetTempPath(), $"config_{Guid.NewGuid():N}.json");
 
             try
             {
@@ -76,7 +75,7 @@ namespace BelsaNor
             }
             catch (Exception)
             {
-                return false;
+                throw;
             }
         }
 

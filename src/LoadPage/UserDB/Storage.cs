@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Threading.Tasks;
@@ -238,15 +239,21 @@ namespace BelsaNor.LoadPage.UserDB
                 string listUrl = $"{_baseUrl}/v0/b/{BUCKET_NAME}/o/" +
                                $"{Uri.EscapeDataString(GetFullPath(filePath))}";
 
-                // Fetches object metadata only; a success status means the object exists.
+                // Fetches object metadata only; a success status means the object exists and a 404
+                // means it is missing.
                 var response = await _httpClient.GetAsync(listUrl);
-                return response.IsSuccessStatusCode;
+                if (response.StatusCode == HttpStatusCode.NotFound)
+                {
+                    return false;
+                }
+                response.EnsureSuccessStatusCode();
+                return true;
             }
             catch (Exception)
             {
-                // Any failure, including a network error or an empty path, reads as "missing". An
-                // uninitialized instance still throws, because that check sits outside the try.
-                return false;
+                // Any other failure, such as a network error or another status, is thrown, so it
+                // is never read as "missing".
+                throw;
             }
         }
     }
