@@ -29,8 +29,8 @@ namespace BelsaNor
         };
 
         /// <summary>
-        /// When false, OnClosing cancels every close with a message, including the one
-        /// OpenMainWindow makes.
+        /// When false, OnClosing cancels every close with a message until OpenMainWindow sets it
+        /// for its own close.
         /// </summary>
         private bool _canCloseFromOtherWindows;
         /// <summary>
@@ -163,6 +163,8 @@ namespace BelsaNor
             // The main window is shown before this one closes, so a window stays open throughout.
             Application.Current.MainWindow = mainWindow;
             mainWindow.Show();
+            // This close is the window's own, so the flag must not cancel it.
+            _canCloseFromOtherWindows = true;
             this.Close();
         }
 

@@ -405,6 +405,12 @@ namespace BelsaNor
 		/// </summary>
 		private void ZeroToSixtyButton_Click(object sender, RoutedEventArgs e)
 		{
+			if (GlobalDataManager.RamVariables == null)
+			{
+				MessageBox.Show("No RAM variables loaded. Please check the configuration.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+				return;
+			}
+
 			// Clear all first
 			foreach (var rp in GlobalDataManager.RamVariables)
 			{

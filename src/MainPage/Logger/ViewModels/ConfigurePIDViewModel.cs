@@ -268,6 +268,17 @@ namespace BelsaNor.MainPage.Logger.ViewModels
                     return;
                 }
 
+                // PidData stays unset until InitializeCalibration has loaded the RAM variables.
+                if (PidData == null)
+                {
+                    MessageBox.Show(
+                        "No RAM variables loaded. Please check the configuration.",
+                        "Error",
+                        MessageBoxButton.OK,
+                        MessageBoxImage.Error);
+                    return;
+                }
+
                 // Make sure logging config has the device library path
                 if (string.IsNullOrEmpty(_loggingConfig.DeviceLibrary) || 
                     !File.Exists(_loggingConfig.DeviceLibrary))

@@ -143,8 +143,8 @@ namespace BelsaNor.MainPage.Logger.ViewModels
                 CurrentTimestamp = timestamp;
 
                 // Values map to PidData by position. Extra values, or PIDs without a value, are
-                // skipped.
-                for (int i = 0; i < values.Length && i < PidData.Count; i++)
+                // skipped, and so is every value when the PIDs failed to load.
+                for (int i = 0; PidData != null && i < values.Length && i < PidData.Count; i++)
                 {
                     PidData[i].UpdateValue(values[i]);
                 }

@@ -189,20 +189,22 @@ namespace BelsaNor.MainPage.Logger.ViewModels
                         _ => "{0:N2}"
                     };
 
-                    // The label formats pid.CurrentValue, the latest raw sample, with a unit
-                    // format chosen from the PID name.
+                    // The label turns the hovered point's charted value back into the raw
+                    // sample, with a unit format chosen from the PID name.
                     ChartSeries.Add(new LineSeries
                     {
                         Title = pid.Name,
                         Values = pid.ChartValues,
                         PointGeometry = null,
-                        LabelPoint = point => string.Format(tooltipFormat, pid.CurrentValue)
+                        LabelPoint = point => string.Format(tooltipFormat, _pidMultipliers.TryGetValue(pid.Name, out double multiplier) ? point.Y / multiplier : point.Y)
                     });
                 }
 
                 OnPropertyChanged(nameof(PidData));
                 OnPropertyChanged(nameof(ChartSeries));
 
+                // Cleared so a sample from an earlier session cannot satisfy this one's timeout.
+                _isDataReceived = false;
                 // StartLogger throws if the device, library or parameters file is missing. The
                 // catch below reports it, and the timers are then not started.
                 _loggingService.StartLogger();
@@ -311,7 +313,7 @@ namespace BelsaNor.MainPage.Logger.ViewModels
         private void DataTimeoutTimer_Tick(object sender, EventArgs e)
         {
             // Runs once per timeout: the timer is stopped, and the warning shows only if no sample
-            // has ever set _isDataReceived.
+            // of this session has set _isDataReceived.
             _dataTimeoutTimer.Stop();
             if (!_isDataReceived)
             {
@@ -387,6 +389,8 @@ namespace BelsaNor.MainPage.Logger.ViewModels
             // Clear the existing ZeroSixtyModel log before starting a new session
             _zeroSixtyModel.ClearLog();
 
+            // The constructor, or an earlier Ready, may have attached it already.
+            _loggingService.DataReceived -= HandleDataReceived;
             _loggingService.DataReceived += HandleDataReceived;
             StartDataMonitoring();
             // Setting ReadyState before StartSequence clears any lit lights and turns the colour
