@@ -93,9 +93,12 @@ namespace BelsaNor
             };
             yesButton.Click += (sender, e) =>
             {
-                // The download starts first, and the application keeps running after the dialog
-                // closes.
-                AutoUpdater.DownloadUpdate(args);
+                // Once the installer has started, the application closes so that it can replace
+                // the files in use. A failed download leaves it running.
+                if (AutoUpdater.DownloadUpdate(args))
+                {
+                    Environment.Exit(0);
+                }
                 dialog.Close();
             };
 

@@ -31,10 +31,10 @@ namespace BelsaNor.DeviceSetup
         [DllImport("kernel32.dll")]
         private static extern bool FreeLibrary(IntPtr module);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         private delegate int PassThruOpen(IntPtr name, ref IntPtr deviceId);
 
-        [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
+        [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         private delegate int PassThruClose(IntPtr deviceId);
 
         public static uint Baudrate
