@@ -284,9 +284,9 @@ namespace BelsaNor
 				var dataService = new DataService(); // shared instance
 				var fileService = new FileService();
 
-				var loginService = new LoggingService(dataService, fileService, config);
+				var loggingService = new LoggingService(dataService, fileService, config);
 
-				var dataloggingViewModel = new DataloggingViewModel(loginService, dataService, fileService);
+				var dataloggingViewModel = new DataloggingViewModel(loggingService, dataService, fileService);
 
 				var dataLoggingWindow = new DataLoggingWindow(dataloggingViewModel);
 
@@ -442,9 +442,9 @@ namespace BelsaNor
 				VIN = GlobalDataManager.UserData?.VIN ?? "UnknownVIN"
 			};
 
-			var loginService = new LoggingService(dataService, fileService, config);
+			var loggingService = new LoggingService(dataService, fileService, config);
 
-			var zeroSixtyWindow = new ZeroSixtyWindow(loginService, dataService);
+			var zeroSixtyWindow = new ZeroSixtyWindow(loggingService, dataService);
 			zeroSixtyWindow.Show();
 		}
 
@@ -473,9 +473,9 @@ namespace BelsaNor
 					VIN = GlobalDataManager.UserData?.VIN ?? "UnknownVIN"
 				};
 
-				var loginService = new LoggingService(dataService, fileService, config);
+				var loggingService = new LoggingService(dataService, fileService, config);
 
-				var dynoVM = new BelsaNor.MainPage.Logger.ViewModels.DynoViewModel(loginService, dataService);
+				var dynoVM = new BelsaNor.MainPage.Logger.ViewModels.DynoViewModel(loggingService, dataService);
 				var dynoWindow = new BelsaNor.MainPage.Logger.View.DynoWindow(dynoVM);
 				dynoWindow.Show(); // Open it instantly
 			}
