@@ -35,20 +35,20 @@ namespace BelsaNor.MainPage
                 if (allVariables == null || allVariables.Length == 0)
                     return null;
 
-                // 1) Filter the checked items
+                // Filter the checked items
                 List<RamVariable> checkedList = allVariables.Where(rv => rv.IsChecked).ToList();
                 if (checkedList.Count == 0)
                     return null; // Nothing to save
 
-                // 2) Create a temporary folder
+                // Create a temporary folder
                 string tempFolder = Path.Combine(Path.GetTempPath(), "MyApp", "Hidden", Guid.NewGuid().ToString("N"));
                 Directory.CreateDirectory(tempFolder);
 
-                // 3a) Randomize the file name and add .lbb
+                // Randomize the file name and add .lbb
                 string randomFileName = $"myTemp_{Guid.NewGuid():N}.lbb";
                 string fullPath = Path.Combine(tempFolder, randomFileName);
 
-                // 3b) Write them to the file as CSV
+                // Write them to the file as CSV
                 var lines = new List<string>();
                 lines.Add("Name,Address,Size,Bitmask,Unit,Signed,I,Factor,Offset,Comment");
 
@@ -76,7 +76,7 @@ namespace BelsaNor.MainPage
                 return fullPath;
             }
 
-            // 4) Save All 
+            // Save All
             public static string SaveAllPIDsToTemp(RamVariable[] allVariables)
             {
                 // Save-all ignores IsChecked and returns null only on empty input or a failed
@@ -98,14 +98,14 @@ namespace BelsaNor.MainPage
 
                 foreach (var rv in allVariables)
                 {
-                    string sInt = rv.Signed ? "1" : "0";
+                    string signedInt = rv.Signed ? "1" : "0";
                     string line =
                         $"{rv.Name}," +
                         $"{rv.Address}," +
                         $"{rv.Size}," +
                         $"{rv.Bitmask}," +
                         $"{rv.Unit}," +
-                        $"{sInt}," +
+                        $"{signedInt}," +
                         $"{rv.I}," +
                         $"{rv.Factor.ToString(CultureInfo.InvariantCulture)}," +
                         $"{rv.Offset.ToString(CultureInfo.InvariantCulture)}," +
