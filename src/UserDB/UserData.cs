@@ -115,7 +115,7 @@ namespace BelsaNor.UserDB
                         }
                     })
                     .Where(rv => rv != null)
-                    .ToArray() ?? [];
+                    .ToArray();
 
                 // Cleanup
                 File.Delete(tempCsvPath);
